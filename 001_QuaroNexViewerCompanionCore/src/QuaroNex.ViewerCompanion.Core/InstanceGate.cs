@@ -13,7 +13,16 @@ public static class InstanceNames
 {
     public static string ForCurrentSession()
     {
-        string sid = WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName;
+        string sid;
+        try
+        {
+            sid = WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName;
+        }
+        catch (NotImplementedException)
+        {
+            // Mono has no Windows identity.
+            sid = Environment.UserName;
+        }
         return $"QuaroNex.ViewerCompanion.{sid}.{Process.GetCurrentProcess().SessionId}";
     }
 }
@@ -90,12 +99,12 @@ public sealed class PipeMessageServer : IDisposable
         {
             try
             {
-                await using var server = new System.IO.Pipes.NamedPipeServerStream(
+                using var server = new System.IO.Pipes.NamedPipeServerStream(
                     _pipeName,
                     System.IO.Pipes.PipeDirection.In,
                     maxNumberOfServerInstances: -1,
                     System.IO.Pipes.PipeTransmissionMode.Byte,
-                    System.IO.Pipes.PipeOptions.CurrentUserOnly | System.IO.Pipes.PipeOptions.Asynchronous);
+                    System.IO.Pipes.PipeOptions.Asynchronous);
 
                 await server.WaitForConnectionAsync(_stop.Token).ConfigureAwait(false);
                 string? line = await ReadLineAsync(server, _stop.Token).ConfigureAwait(false);
@@ -195,8 +204,7 @@ public static class PipeMessageClient
         try
         {
             using var client = new System.IO.Pipes.NamedPipeClientStream(
-                ".", pipeName, System.IO.Pipes.PipeDirection.Out,
-                System.IO.Pipes.PipeOptions.CurrentUserOnly);
+                ".", pipeName, System.IO.Pipes.PipeDirection.Out);
 
             client.Connect((int)timeout.TotalMilliseconds);
 

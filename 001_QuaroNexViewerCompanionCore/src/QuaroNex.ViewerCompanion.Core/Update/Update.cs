@@ -251,7 +251,7 @@ public sealed class UpdateChecker
          return null;
       }
       byte[] bytes;
-      await using (var stream = await response.Content.ReadAsStreamAsync(cancel).ConfigureAwait(false))
+      using (var stream = await response.Content.ReadAsStreamAsync(cancel).ConfigureAwait(false))
       {
          using var buffer = new MemoryStream();
          var chunk = new byte[81920];

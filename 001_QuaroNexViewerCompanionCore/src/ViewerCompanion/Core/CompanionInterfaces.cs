@@ -1,15 +1,5 @@
 namespace QuaroNex.ViewerCompanion;
 
-public enum LaunchOutcome
-{
-    Opened,
-    InvalidRequest,
-    ViewerUnavailable,
-    ViewerNotLicensed,
-    ViewerNeedsSignIn,
-    ViewerError
-}
-
 public enum ViewerProcessState { Running, NotInstalled, FailedToStart, NotLicensed, NeedsSignIn }
 
 public interface ICompanionProcesses
@@ -60,11 +50,6 @@ public interface ILinkRegistration
 public interface IStaRunner
 {
     Task<T> RunAsync<T>(Func<T> work);
-}
-
-public interface IStudyLauncher : IDisposable
-{
-    Task<LaunchResult> LaunchAsync(string rawUrl);
 }
 
 public interface IUrlOpener

@@ -26,16 +26,6 @@ public enum StartupAction
     Command,
 }
 
-public enum InstallStep
-{
-    StopRunning,
-    CopyProgram,
-    RegisterLink,
-    TurnOnAutostart,
-    SelfTest,
-    StartTray,
-}
-
 public enum UpdateStatus
 {
     UpToDate,

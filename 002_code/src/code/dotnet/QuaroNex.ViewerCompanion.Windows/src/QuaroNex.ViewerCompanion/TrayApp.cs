@@ -209,11 +209,11 @@ internal sealed class TrayApp : ApplicationContext
             if (!result.Succeeded)
             {
                 _tray.ShowBalloonTip(8000,
-                    result.Outcome == LaunchOutcome.LicenceProblem ? Messages.Get("balloon_licence")
-                    : result.Outcome == LaunchOutcome.NeedsSignIn ? Messages.Get("balloon_sign_in")
+                    result.Outcome == LaunchOutcome.ViewerNotLicensed ? Messages.Get("balloon_licence")
+                    : result.Outcome == LaunchOutcome.ViewerNeedsSignIn ? Messages.Get("balloon_sign_in")
                     : Messages.Get("balloon_could_not_open"),
                     result.Message,
-                    result.Outcome == LaunchOutcome.Failed ? ToolTipIcon.Error : ToolTipIcon.Warning);
+                    result.Outcome == LaunchOutcome.ViewerError ? ToolTipIcon.Error : ToolTipIcon.Warning);
             }
 
 #pragma warning disable CA1031 // this is the boundary between the host and our code

@@ -99,7 +99,7 @@ internal sealed class VoyagerProcess : IViewerProcess
 
             string title = process.MainWindowTitle;
             if (ViewerWindowTitle.IndicatesLicenceProblem(title))
-                return new ViewerProcessResult(ViewerProcessState.LicenceProblem, Messages.Get("vp_licence", title));
+                return new ViewerProcessResult(ViewerProcessState.NotLicensed, Messages.Get("vp_licence", title));
 
             // It has to be *somebody's* main window, not a splash, and not a sign-in box.
             if (process.MainWindowHandle != IntPtr.Zero && title.Length > 0)
@@ -132,7 +132,7 @@ internal sealed class VoyagerProcess : IViewerProcess
     // main window title.
     private bool WaitingForSignIn(Process process)
     {
-        if (_settings.Logon == LogonMode.Logged) return false;
+        if (_settings.Logon == LogonMode.Auto) return false;
 
         foreach (string title in VisibleWindowTitles(process.Id))
         {

@@ -1,0 +1,60 @@
+using QuaroNex.ViewerCompanion.UI;
+
+namespace QuaroNex.ViewerCompanion;
+
+internal static class Program
+{
+    /// <summary>How long a link waits for a running copy to take it.</summary>
+    private static readonly TimeSpan HandOverTimeout = TimeSpan.FromSeconds(2);
+
+    [STAThread]
+    private static int Main(string[] args)
+    {
+        Messages.Language = Messages.FromWindows();
+        var log = new FileLaunchLog(FileLaunchLog.DefaultPath);
+
+        // Under Mono the process's main module is mono itself, so the path comes from here.
+        string exePath = Application.ExecutablePath;
+        string installedExePath = InstallLocation.ExePath(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+        StartupDecision decision = StartupDecider.Decide(args, exePath, installedExePath);
+
+        if (decision.Action is not (StartupAction.OpenLink or StartupAction.RunTray))
+        {
+            log.Error("Unknown command: " + string.Join(" ", args));
+            return 2;
+        }
+
+        // The pipe is tried first: a running copy takes the link, and this one is done.
+        string pipeName = InstanceNames.ForCurrentSession();
+        if (decision.Action == StartupAction.OpenLink
+            && PipeMessageClient.TrySend(pipeName, decision.Url!, HandOverTimeout))
+        {
+            log.Info("Handed a link to the running companion");
+            return 0;
+        }
+
+        using InstanceGate gate = InstanceGate.Acquire(pipeName);
+        if (!gate.IsPrimary)
+        {
+            log.Info("The companion is already running");
+            return 0;
+        }
+
+        try
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            var tray = new TrayApp(pipeName, exePath, CompanionSettings.Load(log), log, decision.Url ?? "");
+            log.Info($"Viewer Companion {SelfInstaller.DisplayVersion()} is waiting for studies to open");
+            Application.Run(tray);
+            log.Info("Viewer Companion stopped");
+            return 0;
+        }
+        catch (Exception ex)
+        {
+            log.Error("Viewer Companion stopped on an error", ex);
+            return 1;
+        }
+    }
+}

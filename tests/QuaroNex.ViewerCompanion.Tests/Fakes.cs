@@ -1,0 +1,59 @@
+namespace QuaroNex.ViewerCompanion.Tests;
+
+// Stand-ins for the viewers, which cannot be had here. Each records what it was asked to do.
+
+internal sealed class FakeViewerClient : IViewerClient
+{
+    public List<string> Calls { get; } = new();
+    public Exception? FailOpen { get; set; }
+
+    public float GetVersion() => 1f;
+    public void Logon(string userName, string password) => Calls.Add("Logon");
+    public void Show() => Calls.Add("Show");
+
+    public void OpenStudy(string accessionList, string location)
+    {
+        if (FailOpen != null) throw FailOpen;
+        Calls.Add($"OpenStudy {accessionList} {location}");
+    }
+
+    public void Dispose() => Calls.Add("Dispose");
+}
+
+internal sealed class FakeViewerProcess : IViewerProcess
+{
+    public ViewerProcessResult Result { get; set; } = ViewerProcessResult.Running;
+    public ViewerProcessResult EnsureRunning(TimeSpan timeout) => Result;
+}
+
+internal sealed class FakeUrlOpener : IUrlOpener
+{
+    public List<Uri> Opened { get; } = new();
+    public void Open(Uri address) => Opened.Add(address);
+}
+
+internal sealed class FakeAutomation : IInteleViewerAutomation
+{
+    public List<string> Calls { get; } = new();
+    public Exception? FailLoad { get; set; }
+
+    private void Record(string call) =>
+        Calls.Add(call + (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA ? "" : " (not on an STA)"));
+
+    public bool IsRunning() { Record("IsRunning"); return false; }
+    public bool TrySetWaitForLaunch(bool wait) { Record("WaitForLaunch"); return true; }
+    public void SetBaseUrl(string baseUrl) => Record("BaseUrl " + baseUrl);
+    public void SetUsername(string username) => Record("Username " + username);
+    public void SetSessionId(string sessionId) => Record("Session " + sessionId);
+    public void Launch() => Record("Launch");
+    public void LoadOrder(string accession, string patientId) => Record($"LoadOrder {accession} {patientId}");
+
+    public void LoadOrderByAccessionNum(string accession)
+    {
+        if (FailLoad != null) throw FailLoad;
+        Record("LoadOrderByAccessionNum " + accession);
+    }
+
+    public void Show(bool maximized) => Record("Show");
+    public void Dispose() => Calls.Add("Dispose");
+}
