@@ -57,3 +57,21 @@ internal sealed class FakeAutomation : IInteleViewerAutomation
     public void Show(bool maximized) => Record("Show");
     public void Dispose() => Calls.Add("Dispose");
 }
+
+/// <summary>The companion's own processes, recorded rather than started.</summary>
+internal sealed class RecordingProcesses : ICompanionProcesses
+{
+    public List<string> Calls { get; } = new();
+    public Exception? FailStart { get; set; }
+
+    public bool AskToQuit() { Calls.Add("AskToQuit"); return true; }
+    public bool WaitForExit(string exePath, TimeSpan timeout) { Calls.Add("WaitForExit"); return true; }
+    public void Kill(string exePath) => Calls.Add("Kill");
+    public bool RunSelfTest(string exePath) { Calls.Add("RunSelfTest" + (File.Exists(exePath) ? "" : " (no program)")); return true; }
+
+    public void StartTray(string exePath)
+    {
+        if (FailStart != null) throw FailStart;
+        Calls.Add("StartTray");
+    }
+}

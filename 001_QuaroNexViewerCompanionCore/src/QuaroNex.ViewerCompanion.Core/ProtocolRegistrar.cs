@@ -21,7 +21,7 @@ public sealed class ProtocolRegistrar : ILinkRegistration
         _runKeyPath = runKeyPath;
     }
 
-    private string ProtocolKeyPath => _classesRoot + @"\clarirad-viewer";
+    private string ProtocolKeyPath => _classesRoot + @"\" + ViewerUrl.Scheme;
 
     public void Register(string exePath)
     {

@@ -16,7 +16,7 @@ public interface IInstallFiles
     void CreateDirectory(string path);
     void CopyOverwrite(string source, string target);
     void RemoveDownloadMark(string path);
-    Version VersionOf(string path);
+    Version? VersionOf(string path);
 }
 
 public interface IInteleViewerAutomation : IDisposable

@@ -19,10 +19,15 @@ internal static class Program
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
         StartupDecision decision = StartupDecider.Decide(args, exePath, installedExePath);
 
-        if (decision.Action is not (StartupAction.OpenLink or StartupAction.RunTray))
+        switch (decision.Action)
         {
-            log.Error("Unknown command: " + string.Join(" ", args));
-            return 2;
+            case StartupAction.Install:
+                return SelfInstaller.Install(decision, exePath, installedExePath, log);
+            case StartupAction.Command when args[0] == SelfInstaller.SelfTestFlag:
+                return SelfInstaller.SelfTest(CompanionSettings.Load(log), log);
+            case StartupAction.Command:
+                log.Error("Unknown command: " + string.Join(" ", args));
+                return 2;
         }
 
         // The pipe is tried first: a running copy takes the link, and this one is done.
