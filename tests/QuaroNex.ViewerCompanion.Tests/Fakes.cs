@@ -75,3 +75,32 @@ internal sealed class RecordingProcesses : ICompanionProcesses
         Calls.Add("StartTray");
     }
 }
+
+/// <summary>The update server, played by the HttpClient's handler: the check answers with the
+/// offer (204 without one), and the file is served at its address.</summary>
+internal sealed class FakeUpdateServer : HttpMessageHandler
+{
+    public const string FileUrl = "https://api.viewer-updates.example/files/QuaroNex.ViewerCompanion.exe";
+
+    public string? Offer { get; set; }
+    public byte[] File { get; set; } = new byte[0];
+    public List<Uri> Asked { get; } = new();
+
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
+    {
+        Asked.Add(request.RequestUri);
+        var response = new HttpResponseMessage(System.Net.HttpStatusCode.NotFound);
+        if (request.RequestUri.AbsolutePath.EndsWith("/check", StringComparison.Ordinal))
+        {
+            response.StatusCode = Offer == null ? System.Net.HttpStatusCode.NoContent : System.Net.HttpStatusCode.OK;
+            response.Content = Offer == null ? null : new StringContent(Offer);
+        }
+        else if (request.RequestUri.AbsoluteUri == FileUrl)
+        {
+            response.StatusCode = System.Net.HttpStatusCode.OK;
+            response.Content = new ByteArrayContent(File);
+        }
+
+        return Task.FromResult(response);
+    }
+}

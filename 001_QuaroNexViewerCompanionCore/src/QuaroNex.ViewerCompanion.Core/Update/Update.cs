@@ -184,9 +184,9 @@ public sealed class UpdateChecker
    {
       _http = http;
       _log = log;
-      _baseUrl = (settings.UpdateBaseUrl.Length > 0 ? settings.UpdateBaseUrl : "https://api.quaronex.example").TrimEnd('/');
+      _baseUrl = (settings.UpdateBaseUrl.Length > 0 ? settings.UpdateBaseUrl : UpdateConfig.DefaultBaseUrl).TrimEnd('/');
       // The release public key is built into the binary; the settings field only supplies an override.
-      _publicKey = settings.UpdatePublicKey.Length > 0 ? settings.UpdatePublicKey : builtInPublicKey ?? "yM3fb9Kgkt5Bozaf5cjSwRUdwnpp1wT9tGyeLS/f8xM=";
+      _publicKey = settings.UpdatePublicKey.Length > 0 ? settings.UpdatePublicKey : builtInPublicKey ?? UpdateConfig.UpdatePublicKey;
       _currentVersion = currentVersion;
       _downloadDirectory = downloadDirectory ?? UpdateConfig.DefaultDownloadDirectory;
    }
@@ -241,7 +241,7 @@ public sealed class UpdateChecker
 
    async Task<string?> DownloadAndVerifyAsync(UpdateOffer offer, CancellationToken cancel)
    {
-      const long limit = 200 * 1024 * 1024;
+      const long limit = UpdateConfig.MaxDownloadBytes;
       using var response = await _http.GetAsync(offer.DownloadUrl, HttpCompletionOption.ResponseHeadersRead, cancel)
                                       .ConfigureAwait(false);
       response.EnsureSuccessStatusCode();
