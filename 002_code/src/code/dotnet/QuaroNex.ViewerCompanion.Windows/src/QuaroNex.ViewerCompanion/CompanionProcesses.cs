@@ -12,6 +12,7 @@ internal sealed class CompanionProcesses : ICompanionProcesses
 {
     private static readonly TimeSpan QuitRequestTimeout = TimeSpan.FromSeconds(2);
     private static readonly TimeSpan SelfTestTimeout = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan ExitPoll = TimeSpan.FromMilliseconds(100);
 
     public bool AskToQuit() =>
         PipeMessageClient.TrySend(InstanceNames.ForCurrentSession(), CompanionInstaller.QuitMessage, QuitRequestTimeout);
@@ -24,8 +25,13 @@ internal sealed class CompanionProcesses : ICompanionProcesses
         {
             using (process)
             {
-                int left = (int)Math.Max(0, (deadline - DateTime.UtcNow).TotalMilliseconds);
-                allExited &= process.WaitForExit(left);
+                // Polled: Mono's WaitForExit does not wait for a process that it did not start.
+                while (!process.HasExited && DateTime.UtcNow < deadline)
+                {
+                    Thread.Sleep(ExitPoll);
+                }
+
+                allExited &= process.HasExited;
             }
         }
 
