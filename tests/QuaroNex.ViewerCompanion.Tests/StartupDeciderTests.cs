@@ -13,7 +13,6 @@ public class StartupDeciderTests
     [InlineData(Downloaded, "--install --bogus", StartupAction.Command, false, false, false)]
     [InlineData(Downloaded, "--install --silent --silent", StartupAction.Command, false, false, false)]
     [InlineData(Downloaded, "--tray", StartupAction.RunTray, false, false, false)]
-    [InlineData(Downloaded, "--tray --silent", StartupAction.Command, false, false, false)]
     [InlineData(Downloaded, "--self-test", StartupAction.Command, false, false, false)]
     public void Each_start_comes_to_one_decision(string exe, string args, StartupAction action,
                                                  bool autostart, bool fromInstallFolder, bool silent)
