@@ -30,12 +30,12 @@ internal static class Program
                 return 2;
         }
 
-        // The pipe is tried first: a running copy takes the link, and this one is done.
+        // The pipe is tried first: a running copy takes the link, and this one is done. It writes
+        // nothing to the log, since the tray is writing there what came of the link.
         string pipeName = InstanceNames.ForCurrentSession();
         if (decision.Action == StartupAction.OpenLink
             && PipeMessageClient.TrySend(pipeName, decision.Url!, HandOverTimeout))
         {
-            log.Info("Handed a link to the running companion");
             return 0;
         }
 
