@@ -58,6 +58,19 @@ internal sealed class FakeAutomation : IInteleViewerAutomation
     public void Dispose() => Calls.Add("Dispose");
 }
 
+/// <summary>InteleViewer's COM server object, as InteleViewerComAutomation calls it late-bound.
+/// Public, so that those calls can bind to it.</summary>
+public sealed class FakeInteleViewerServer
+{
+    public List<string> Calls { get; } = new();
+    public bool Running { get; set; }
+
+    public bool isRunning() => Running;
+    public void launch() => Calls.Add("launch");
+    public void loadOrderByAccessionNum(string accession) => Calls.Add("loadOrderByAccessionNum " + accession);
+    public void show(bool maximized) => Calls.Add("show");
+}
+
 /// <summary>The companion's own processes, recorded rather than started.</summary>
 internal sealed class RecordingProcesses : ICompanionProcesses
 {

@@ -82,6 +82,24 @@ public sealed class StudyRouterTests : IDisposable
     }
 
     [Fact]
+    public void InteleViewer_over_COM_is_launched_only_when_its_server_says_it_is_not_running()
+    {
+        // No COM here: the program's automation is made without its constructor and given the server.
+        var server = new FakeInteleViewerServer();
+        var automation = (InteleViewerComAutomation)System.Runtime.Serialization.FormatterServices
+            .GetUninitializedObject(typeof(InteleViewerComAutomation));
+        typeof(InteleViewerComAutomation).GetField("_com", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .SetValue(automation, server);
+        using var launcher = new InteleViewerComLauncher(() => automation, _sta, new CompanionSettings());
+
+        launcher.LaunchAsync("quaronex-viewer://open?accession=A7").GetAwaiter().GetResult();
+        server.Running = true;
+        launcher.LaunchAsync("quaronex-viewer://open?accession=A8").GetAwaiter().GetResult();
+
+        Assert.Equal(new[] { "launch", "loadOrderByAccessionNum A7", "show", "loadOrderByAccessionNum A8", "show" }, server.Calls);
+    }
+
+    [Fact]
     public void Refusals_reach_no_viewer()
     {
         var otherViewer = Launch("accession=A4&viewer=voyager&pacs=web");

@@ -56,8 +56,7 @@ internal sealed class InteleViewerComAutomation : IInteleViewerAutomation, IDisp
     {
         try
         {
-            Com.isRunning();
-            return true;
+            return Com.isRunning();
         }
         catch (Exception ex) when (ex is not (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException or ObjectDisposedException))
         {
