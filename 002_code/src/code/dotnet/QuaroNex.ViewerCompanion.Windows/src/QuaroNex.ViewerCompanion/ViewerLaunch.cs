@@ -54,7 +54,10 @@ internal sealed class VoyagerProcess : IViewerProcess
 
     public ViewerProcessResult EnsureRunning(TimeSpan timeout)
     {
-        Process? existing = Process.GetProcessesByName(ProcessName).FirstOrDefault();
+        Process[] running = Process.GetProcessesByName(ProcessName);
+        Process? existing = running.FirstOrDefault();
+        foreach (Process other in running.Skip(1))
+            other.Dispose();
 
         bool startedByUs = false;
         if (existing is null)
@@ -84,7 +87,8 @@ internal sealed class VoyagerProcess : IViewerProcess
             _log.Info($"Started Voyager Workstation ({exe})");
         }
 
-        return WaitForWindow(existing, startedByUs, timeout);
+        using (existing)
+            return WaitForWindow(existing, startedByUs, timeout);
     }
 
     private ViewerProcessResult WaitForWindow(Process process, bool startedByUs, TimeSpan timeout)
