@@ -97,7 +97,7 @@ internal sealed class TrayApp : ApplicationContext
         {
             // The control message asks us to end, so an install can take over.
             // Anything else is a launch request.
-            if (message == "quaronex-companion-control:quit")
+            if (message == CompanionInstaller.QuitMessage)
             {
                 _log.Info("Asked to exit by an install");
                 ExitThread();
