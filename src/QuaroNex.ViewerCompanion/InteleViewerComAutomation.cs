@@ -18,16 +18,16 @@ internal sealed class InteleViewerComAutomation : IInteleViewerAutomation, IDisp
     public InteleViewerComAutomation()
     {
         var type = Type.GetTypeFromProgID(ProgId)
-                   ?? throw new ViewerUnavailableException(Messages.Get("iv_com_not_installed", Array.Empty<object>()), null);
+                   ?? throw new ViewerUnavailableException(Messages.Get("iv_com_not_installed"));
 
         try
         {
             _com = Activator.CreateInstance(type)
-                   ?? throw new ViewerUnavailableException(Messages.Get("iv_com_not_installed", Array.Empty<object>()), null);
+                   ?? throw new ViewerUnavailableException(Messages.Get("iv_com_not_installed"));
         }
         catch (Exception ex) when (ex is not ViewerUnavailableException)
         {
-            throw new ViewerUnavailableException(Messages.Get("iv_com_not_installed", Array.Empty<object>()), ex);
+            throw new ViewerUnavailableException(Messages.Get("iv_com_not_installed"), ex);
         }
     }
 
@@ -91,7 +91,7 @@ internal sealed class InteleViewerComAutomation : IInteleViewerAutomation, IDisp
 
     public void LoadOrderByAccessionNum(string accession) => Com.loadOrderByAccessionNum(accession);
 
-    public void Show(bool maximized) => Com.show(maximized ? true : false);
+    public void Show(bool maximized) => Com.show(maximized);
 
     public (int Major, int Minor) GetInterfaceVersion()
     {

@@ -138,8 +138,8 @@ internal sealed class TrayApp : ApplicationContext
             UpdateResult result = await Task.Run(() =>
             {
                 using HttpClient http = UpdateRunner.NewHttpClient();
-                var checker = new UpdateChecker(http, _log, _settings, SelfInstaller.DisplayVersion(), null, null);
-                UpdateResult checkResult = checker.CheckAsync(default).GetAwaiter().GetResult();
+                var checker = new UpdateChecker(http, _log, _settings, SelfInstaller.DisplayVersion());
+                UpdateResult checkResult = checker.CheckAsync().GetAwaiter().GetResult();
                 checker.Cleanup(checkResult.FilePath);
                 return checkResult;
             });
