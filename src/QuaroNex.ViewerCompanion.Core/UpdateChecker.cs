@@ -111,8 +111,8 @@ public static class VersionOrder
          return false;
       if (parts.Any(p => p.Length == 0 || p.Length > 9 || !p.All(char.IsAsciiDigit)))
          return false;
-      int?[] numbers = [.. parts.Select(int.Parse), .. Enumerable.Repeat<int?>(0, 4).Take(4)];
-      version = new Version(numbers[0]!.Value, numbers[1]!.Value, numbers[2]!.Value, numbers[3]!.Value);
+      int[] numbers = [.. parts.Select(int.Parse), .. Enumerable.Repeat(0, 4)];
+      version = new Version(numbers[0], numbers[1], numbers[2], numbers[3]);
       return true;
    }
 
