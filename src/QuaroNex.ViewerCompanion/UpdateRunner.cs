@@ -32,8 +32,7 @@ internal static class UpdateRunner
         log.Info($"Applying update {version} from {verifiedFile}");
 
         // Started directly, from the installer's own folder; nothing here waits on it.
-        var start = new ProcessStartInfo(verifiedFile, "--install --silent --no-autostart"
-            )
+        var start = new ProcessStartInfo(verifiedFile, "--install --silent --no-autostart")
         {
             UseShellExecute = false,
             WorkingDirectory = Path.GetDirectoryName(verifiedFile)!
