@@ -21,7 +21,7 @@ namespace QuaroNex.ViewerCompanion
         private static string _language = "en";
 
         /// <summary>
-        /// The language [Get] answers in. Unknown or unset falls back to English.
+        /// The language <see cref="Get"/> answers in. Unknown or unset falls back to English.
         /// </summary>
         public static string Language
         {
@@ -30,8 +30,9 @@ namespace QuaroNex.ViewerCompanion
         }
 
         /// <summary>
-        /// One string, filled with [args] and read in the current [Language]; an unknown key comes
-        /// back as the key itself, and no arguments leave the `{0}` placeholders in place, which
+        /// One string, filled with <paramref name="args"/> and read in the current
+        /// <see cref="Language"/>; an unknown key comes back as the key itself, and no arguments
+        /// leave the <c>{0}</c> placeholders in place, which
         /// arrives as a visibly wrong string rather than a crash in a balloon.
         /// </summary>
         public static string Get(string key, params object[] args)
@@ -119,7 +120,7 @@ namespace QuaroNex.ViewerCompanion
         [DllImport("kernel32.dll")]
         private static extern ushort GetUserDefaultUILanguage();
 
-        // One row per message, one column per language in [Languages] order. {0}, {1}, ... are
+        // One row per message, one column per language in Languages order. {0}, {1}, ... are
         // filled in by String.Format.
         private static readonly Dictionary<string, string[]> Table = new()
         {
